@@ -1,0 +1,50 @@
+using Newtonsoft.Json.Linq;
+
+namespace Garretor.DataLinkBus.DataFlow.Extensions
+{
+    /// <summary>
+    /// 封包處理常規方法
+    /// </summary>
+    public static class FlowDataExtensions
+    {
+        /// <summary>
+        /// 取得封包內容
+        /// </summary>
+        /// <typeparam name="TEntity">類型</typeparam>
+        /// <param name="flowData">流資料封包</param>
+        /// <returns>傳回目標之實體資料</returns>
+        public static TEntity Translate<TEntity>(this FlowData flowData) where TEntity : class, new()
+        {
+            try
+            {
+                // A failed cast lands in the catch and returns null, so callers get null rather
+                // than an exception when the type is wrong.
+                var entity = (TEntity)flowData.Value;
+                return entity;
+            }
+            catch
+            {
+                return default(TEntity);
+            }
+        }
+        /// <summary>
+        /// 強制類型轉換數值 T 方法; 依據 object to T
+        /// </summary>
+        /// <typeparam name="TValue">類型</typeparam>
+        /// <param name="value">數值</param>
+        /// <returns>轉換後的數值</returns>
+        public static TValue TypeCast<TValue>(this object value)
+        {
+            // Only JToken values are converted; any other object, even one already of type TValue,
+            // returns the default value.
+            if (value is JToken) //Newtonsoft Convert to T
+            {
+                return ((JToken)value).ToObject<TValue>();
+            }
+            else
+            {
+                return default(TValue);
+            }
+        }
+    }
+}
