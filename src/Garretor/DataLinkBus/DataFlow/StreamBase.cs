@@ -116,13 +116,13 @@ namespace Garretor.DataLinkBus.DataFlow
             data.Value = JObject.Parse($"{dataStr}");
             // Data arriving from upstream is tagged as flowing upstream-to-downstream so the host
             // knows which way to relay it.
-            try { Subscribe?.Invoke(data, (FlowDirectionType.UpStreamToDownStream, e)); } catch (Exception ex) { throw ex; }
+            try { Subscribe?.Invoke(data, (FlowDirectionType.UpStream, e)); } catch (Exception ex) { throw ex; }
         }
         private void UpStreamLan_OnDisConnected(object sender, bool e)
         {
             // The sender is the link object rather than this node; the bool is true on a drop and
             // false on a (re)connect.
-            try { Disconnected?.Invoke(UpStreamLan, (FlowDirectionType.UpStreamToDownStream, e)); } catch (Exception ex) { throw ex; }
+            try { Disconnected?.Invoke(UpStreamLan, (FlowDirectionType.UpStream, e)); } catch (Exception ex) { throw ex; }
         }
         private void DownStreamLan_OnSendCompleted(object sender, (byte[], DataSendResultType) e)
         {
@@ -136,11 +136,11 @@ namespace Garretor.DataLinkBus.DataFlow
             FlowData data = new FlowData();
             string dataStr = Encoding.UTF8.GetString(e);
             data.Value = JObject.Parse($"{dataStr}");
-            try { Subscribe?.Invoke(data, (FlowDirectionType.DownStreamToUpStream, e)); } catch (Exception ex) { throw ex; }
+            try { Subscribe?.Invoke(data, (FlowDirectionType.DownStream, e)); } catch (Exception ex) { throw ex; }
         }
         private void DownStreamLan_OnDisConnected(object sender, bool e)
         {
-            try { Disconnected?.Invoke(DownStreamLan, (FlowDirectionType.DownStreamToUpStream, e)); } catch (Exception ex) { throw ex; }
+            try { Disconnected?.Invoke(DownStreamLan, (FlowDirectionType.DownStream, e)); } catch (Exception ex) { throw ex; }
         }
         #endregion
         #region -----Func/Action + BasicMethod-方法  -------
@@ -171,7 +171,7 @@ namespace Garretor.DataLinkBus.DataFlow
             }
             else
             {
-                try { OnCallBackCompleted?.Invoke(entity, (data, DataSendResultType.Exception_PreviousClosed)); } catch (Exception ex) { throw ex; }
+                try { OnCallBackCompleted?.Invoke(entity, (data, DataSendResultType.WithoutUpStream)); } catch (Exception ex) { throw ex; }
                 // -65535 marks that no link exists.
                 return -65535;
             }
@@ -201,7 +201,7 @@ namespace Garretor.DataLinkBus.DataFlow
             {
                 // A missing downstream link is reported through OnCallBackCompleted, not
                 // OnSendCompleted, with the NextClosed result.
-                try { OnCallBackCompleted?.Invoke(entity, (data, DataSendResultType.Exception_NextClosed)); } catch (Exception ex) { throw ex; }
+                try { OnCallBackCompleted?.Invoke(entity, (data, DataSendResultType.WithoutDownStream)); } catch (Exception ex) { throw ex; }
                 return -65535;
             }
         }
