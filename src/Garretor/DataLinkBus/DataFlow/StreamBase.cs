@@ -199,9 +199,9 @@ namespace Garretor.DataLinkBus.DataFlow
             }
             else
             {
-                // A missing downstream link is reported through OnCallBackCompleted, not
-                // OnSendCompleted, with the NextClosed result.
-                try { OnCallBackCompleted?.Invoke(entity, (data, DataSendResultType.WithoutDownStream)); } catch (Exception ex) { throw ex; }
+                // A missing downstream link is reported through OnSendCompleted with the
+                // WithoutDownStream result.
+                try { OnSendCompleted?.Invoke(entity, (data, DataSendResultType.WithoutDownStream)); } catch (Exception ex) { throw ex; }
                 return -65535;
             }
         }
