@@ -76,7 +76,8 @@ namespace Garretor.DataLinkBus.DataFlow.Example
             {
                 a.SendToDownStream(new FlowData { Value = JObject.Parse(payload) });
             }
-            bool finished = done.Wait(deadline - DateTime.Now > TimeSpan.Zero ? deadline - DateTime.Now : TimeSpan.Zero);
+            var remaining = deadline - DateTime.Now;
+            bool finished = done.Wait(remaining > TimeSpan.Zero ? remaining : TimeSpan.Zero);
             Console.WriteLine(finished ? "All replies received" : "Timed out waiting for replies");
             return finished ? 0 : 1;
         }
