@@ -53,6 +53,12 @@ namespace Garretor.DataLinkBus.DataFlow.Tests
             Assert.True(WaitUntil(() => received.Count == 2 && results.Count == 2));
             Assert.Equal(21.5, (double)received.Last().Item2["Temp"]);
             Assert.Equal(DataSendResultType.Success, results.Last());
+
+            // A burst of sends while the acknowledgements are being checked.
+            for (int i = 0; i < 30; i++)
+                a.SendToDownStream(new { Id = i });
+            Assert.True(WaitUntil(() => results.Count == 32));
+            Assert.All(results, r => Assert.Equal(DataSendResultType.Success, r));
         }
 
         [Fact]
@@ -69,6 +75,8 @@ namespace Garretor.DataLinkBus.DataFlow.Tests
             var received = new ConcurrentQueue<string>();
             b.Subscribe += (s, e) => received.Enqueue("B");
             c.Subscribe += (s, e) => received.Enqueue("C");
+            var results = new ConcurrentQueue<DataSendResultType>();
+            a.OnSendCompleted += (s, e) => results.Enqueue(e.Item2);
             Assert.True(WaitUntil(() => connects >= 2 && b.UpStreamConnectStatus && c.UpStreamConnectStatus));
             // The server registers an accepted link just after the client sees it connected.
             Thread.Sleep(200);
@@ -76,6 +84,9 @@ namespace Garretor.DataLinkBus.DataFlow.Tests
             Assert.True(a.SendToDownStream(new { Id = 1 }) > 0);
             Assert.True(WaitUntil(() => received.Count == 2));
             Assert.Equal(new[] { "B", "C" }, received.OrderBy(n => n));
+            // The first of the two acknowledgements completes the send.
+            Assert.True(WaitUntil(() => results.Count == 1));
+            Assert.Equal(DataSendResultType.Success, results.Single());
         }
 
         [Fact]

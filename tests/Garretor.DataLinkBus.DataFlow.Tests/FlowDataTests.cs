@@ -48,7 +48,13 @@ namespace Garretor.DataLinkBus.DataFlow.Tests
             Assert.Equal(new DateTime(2026, 12, 13, 8, 0, 0), flow["at"].TypeCast<DateTime>());
             Assert.Equal(0, 42.TypeCast<int>());
             Assert.Same(flow.Value, flow.Translate<JObject>());
+            Assert.Equal(42, flow.Translate<Reading>().Id);
             Assert.Null(flow.Translate<JArray>());
+        }
+
+        class Reading
+        {
+            public int Id { get; set; }
         }
     }
 }

@@ -1,5 +1,10 @@
+using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Text;
+using DotNetty.Buffers;
+using DotNetty.Handlers.Timeout;
+using DotNetty.Transport.Channels.Embedded;
 using Xunit;
 using static Garretor.DataLinkBus.DataFlow.Tests.TestChain;
 
@@ -59,8 +64,43 @@ namespace Garretor.DataLinkBus.DataFlow.Tests
             Assert.Equal(new[] { DataSendResultType.DisConnected }, results);
 
             server = new TCPServerLan(Config(27220), 1, IP, Logger);
+            Assert.ThrowsAny<Exception>(() => new TCPServerLan(Config(27220), 1, IP, Logger));
             Assert.True(WaitUntil(() => b.UpStreamConnectStatus && events.Count == 3, 15));
             Assert.Equal((FlowDirectionType.UpStream, false), events.Last());
+            server.Shutdown();
+        }
+
+        [Fact]
+        public void IdleLinkIsClosedAloneAndFramesAreReleased()
+        {
+            var server = new TCPServerLan(Config(27230), 1, IP, Logger);
+            var client = new TCPClientLan(Config(27230), 1, IP, Logger);
+            Assert.True(WaitUntil(() => server.ConnectStatus && client.ConnectStatus));
+            var events = new ConcurrentQueue<bool>();
+            server.OnDisConnected += (s, e) => events.Enqueue(e);
+
+            // Two more server links whose reader-idle ticks are fired here.
+            var idle = new EmbeddedChannel();
+            idle.Pipeline.AddLast(new ServerHandler(server, Logger));
+            for (int i = 0; i < 5; i++)
+                idle.Pipeline.FireUserEventTriggered(IdleStateEvent.FirstReaderIdleStateEvent);
+            Assert.False(idle.Open);
+            Assert.True(server.ConnectStatus);
+            Assert.Empty(events);
+            var fresh = new EmbeddedChannel();
+            fresh.Pipeline.AddLast(new ServerHandler(server, Logger));
+            fresh.Pipeline.FireUserEventTriggered(IdleStateEvent.FirstReaderIdleStateEvent);
+            Assert.True(fresh.Open);
+
+            // Heartbeat, acknowledgement and data frames on both sides.
+            foreach (var channel in new[] { fresh, new EmbeddedChannel(new ClientHandler(client, Logger, _ => { })) })
+                foreach (var frame in new[] { "HB", "\u0001\0\0\0", "\u0001\0\0\0{}" })
+                {
+                    var buffer = Unpooled.WrappedBuffer(Encoding.UTF8.GetBytes(frame));
+                    channel.WriteInbound(buffer);
+                    Assert.Equal(0, buffer.ReferenceCount);
+                }
+            client.Shutdown();
             server.Shutdown();
         }
     }

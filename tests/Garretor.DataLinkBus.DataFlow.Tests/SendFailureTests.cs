@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
@@ -56,7 +57,7 @@ namespace Garretor.DataLinkBus.DataFlow.Tests
         [Fact]
         public void UnacknowledgedSendTimesOut()
         {
-            // A plain listener accepts B's link on A's port and never acknowledges anything.
+            // A plain listener accepts B's link on A's port; it acknowledges only what the test writes.
             var listener = new TcpListener(IPAddress.Parse(IP), 27131);
             listener.Start();
             try
@@ -68,10 +69,26 @@ namespace Garretor.DataLinkBus.DataFlow.Tests
                 b.OnCallBackCompleted += (s, e) => results.Enqueue(e.Item2);
                 Assert.True(WaitUntil(() => b.UpStreamConnectStatus));
 
+                using var peer = listener.AcceptTcpClient();
+                peer.ReceiveTimeout = 10000;
+                var stream = peer.GetStream();
+
+                // Eleven sends at once; the listener acknowledges only the last.
                 var watch = Stopwatch.StartNew();
-                Assert.True(b.CallBackToUpStream(new { Id = 1 }) > 0);
-                Assert.True(WaitUntil(() => results.Count == 1, 12));
-                Assert.Equal(DataSendResultType.TimeOut, results.Single());
+                for (int i = 1; i <= 11; i++)
+                    Assert.True(b.CallBackToUpStream(new { Id = i }) > 0);
+                for (int frames = 0; frames < 11;)
+                {
+                    var head = new byte[4];
+                    stream.ReadExactly(head);
+                    var frame = new byte[BinaryPrimitives.ReadInt32BigEndian(head)];
+                    stream.ReadExactly(frame);
+                    if (frame.Length > 4 && ++frames == 11)
+                        stream.Write(new byte[] { 0, 0, 0, 4 }.Concat(frame.Take(4)).ToArray());
+                }
+                Assert.True(WaitUntil(() => results.Count == 11, 12));
+                Assert.Equal(10, results.Count(r => r == DataSendResultType.TimeOut));
+                Assert.Single(results, r => r == DataSendResultType.Success);
                 Assert.InRange(watch.Elapsed.TotalSeconds, 3, 8);
             }
             finally

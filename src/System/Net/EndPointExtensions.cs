@@ -20,7 +20,7 @@ namespace System.Net
         public static bool CheckConnect(this EndPoint endPoint, int timeoutMec = 4000)
         {
             ManualResetEvent timeoutObject = new ManualResetEvent(false);
-            Socket socket = new Socket(Sockets.AddressFamily.InterNetwork, Sockets.SocketType.Stream, Sockets.ProtocolType.Tcp);
+            Socket socket = new Socket(endPoint.AddressFamily, Sockets.SocketType.Stream, Sockets.ProtocolType.Tcp);
             try
             {
                 // The callback only signals the wait; whether the connect succeeded is read from
@@ -57,6 +57,7 @@ namespace System.Net
                 // probe socket is never reused.
                 socket?.Dispose();
                 socket = null;
+                timeoutObject?.Dispose();
             }
         }
 

@@ -57,7 +57,7 @@ namespace Garretor.DataLinkBus.DataFlow
             // setter, which overwrites.
             AddInJObject(Value as JObject, name, value);
         }
-        public string ToString()
+        public override string ToString()
         {
             return ((dynamic)Value).ToString();
         }

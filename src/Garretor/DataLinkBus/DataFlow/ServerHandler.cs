@@ -122,7 +122,7 @@ namespace Garretor.DataLinkBus.DataFlow
                     // Acknowledgements go into ReceiveQueue so the sender can match them against
                     // pending serial numbers.
                     int checkbackSerialNumber = BitConverter.ToInt32(result, 0);
-                    this.TCPClientLan.ReceiveQueue.AddLast(checkbackSerialNumber);
+                    lock (this.TCPClientLan.ReceiveQueue) this.TCPClientLan.ReceiveQueue.AddLast(checkbackSerialNumber);
                     OnSerialNumberCheckback?.Invoke(context, checkbackSerialNumber);
                 }
                 else
@@ -136,6 +136,8 @@ namespace Garretor.DataLinkBus.DataFlow
                     OnReceive?.Invoke(context, result.Skip(4).Take(result.Length - 4).ToArray());
                 }
             }
+            // The frame is not passed on, so it is released here.
+            ReferenceCountUtil.Release(message);
         }
 
         public override void UserEventTriggered(IChannelHandlerContext context, object evt)
@@ -184,10 +186,9 @@ namespace Garretor.DataLinkBus.DataFlow
     {
         #region --------Properties-属性  -------
         /// <summary>
-        /// Static, so the missed-heartbeat count is shared by every connection and every server
-        /// instance in the process.
+        /// Missed-heartbeat count of this connection; each accepted channel gets its own handler.
         /// </summary>
-        private static int WaitHeartBeatCount;
+        private int WaitHeartBeatCount;
         /// <summary>
         /// 日志记录器
         /// </summary>
@@ -282,7 +283,7 @@ namespace Garretor.DataLinkBus.DataFlow
                     else if (buffer.ReadableBytes == 4)
                     {
                         int checkbackSerialNumber = BitConverter.ToInt32(result, 0);
-                        this.TCPServerLan.ReceiveQueue.AddLast(checkbackSerialNumber);
+                        lock (this.TCPServerLan.ReceiveQueue) this.TCPServerLan.ReceiveQueue.AddLast(checkbackSerialNumber);
                         OnSerialNumberCheckback?.Invoke(context, checkbackSerialNumber);
                     }
                     else
@@ -296,6 +297,7 @@ namespace Garretor.DataLinkBus.DataFlow
                     }
                 }
             }
+            ReferenceCountUtil.Release(message);
         }
 
         public override void UserEventTriggered(IChannelHandlerContext context, object evt)
@@ -304,8 +306,8 @@ namespace Garretor.DataLinkBus.DataFlow
             {
                 if (stateEvent.State == IdleState.ReaderIdle)
                 {
-                    // After 4 idle periods without enough heartbeats the server closes the channel
-                    // and reports the link down at once, without waiting for unregistration.
+                    // After 4 idle periods without enough heartbeats the server closes the channel;
+                    // ChannelUnregistered then reports the link down once the last one has gone.
                     if (WaitHeartBeatCount < 4)
                     {
                         WaitHeartBeatCount++;
@@ -313,8 +315,6 @@ namespace Garretor.DataLinkBus.DataFlow
                     else
                     {
                         context.CloseAsync();
-                        this.TCPServerLan.ConnectStatus = false;
-                        OnDisConnected?.Invoke(context, true);
                     }
                     OnSerialNumberCheckback?.Invoke(context, 0);
                 }

@@ -60,7 +60,7 @@ namespace Garretor.DataLinkBus.DataFlow
         /// <summary>
         /// 表示目前處理多線程背景工作模式
         /// </summary>
-        private static bool WorkBackground = false;
+        private bool WorkBackground = false;
 
         #endregion 背景多線程
 
@@ -265,11 +265,11 @@ namespace Garretor.DataLinkBus.DataFlow
         /// <param name="connectEndPoint">目標的實體端點</param>
         private void Reconnect(System.Net.EndPoint connectEndPoint)
         {
-            // The loop runs on its own task and never stops unless a connect succeeds; Shutdown
-            // does not end it.
+            // The loop runs on its own task until a connect succeeds or Shutdown stops the event
+            // loop group.
             Task.Run(async () =>
             {
-                while (true)
+                while (!eventLoopGroup.IsShuttingDown)
                 {
                     try
                     {
@@ -351,7 +351,7 @@ namespace Garretor.DataLinkBus.DataFlow
                     // reads the send time back from them. A midnight prefix like 1 with "000005"
                     // gives 1000005, still keeping six trailing digits.
                     SerialNumber = int.Parse($"{SerialNumberPrefix}{SerialNumberTimestamp}");
-                    SendQueue.AddLast((SerialNumber, buff));
+                    lock (SendQueue) SendQueue.AddLast((SerialNumber, buff));
 
                     // The initial capacity is only a hint; the buffer grows to hold the 4 serial
                     // bytes plus the data.
@@ -382,8 +382,9 @@ namespace Garretor.DataLinkBus.DataFlow
         /// </summary>
         private void SerialNumberCheck()
         {
-            // The flag is static, so every client instance in the process shares one running check
-            // at a time.
+            // The flag is checked and set under the queue lock, so each client runs one check at a
+            // time.
+            lock (SendQueue)
             if (WorkBackground == false)
             {
                 if (SendQueue.Count > 0)
@@ -399,6 +400,7 @@ namespace Garretor.DataLinkBus.DataFlow
                         {
                             // Takes at most 10 sent items per pass; the dictionary throws on a
                             // duplicate serial within one batch.
+                            lock (SendQueue)
                             while (SendQueue.Count > 0 && SendQueueMin.Count < 10)
                             {
                                 var FirstNode = SendQueue.First;
@@ -408,9 +410,10 @@ namespace Garretor.DataLinkBus.DataFlow
 
                             if (ReceiveQueue.Count > 0)
                             {
-                                // Up to 10 acknowledgements are matched against this batch only;
-                                // an acknowledgement for an item outside the batch falls to the
-                                // age check.
+                                // Up to 10 acknowledgements are matched against this batch; an
+                                // acknowledgement for an item outside the batch is kept while the
+                                // item still waits in SendQueue.
+                                lock (ReceiveQueue)
                                 while (ReceiveQueue.Count > 0 && ReceiveQueueMin.Count < 10)
                                 {
                                     var RFirstNode = ReceiveQueue.First;
@@ -445,13 +448,14 @@ namespace Garretor.DataLinkBus.DataFlow
                                         {
                                             CurrentDateTime = CurrentDateTime.AddDays(1);
                                         }
-                                        // Unmatched acknowledgements younger than 4 seconds go
-                                        // back to the front for the next pass; older ones are
-                                        // dropped.
-                                        if ((CurrentDateTime - SendDateTime).TotalSeconds < 4)
+                                        // Unmatched acknowledgements younger than 4 seconds, or
+                                        // whose item still waits, go back to the front for the
+                                        // next pass; others are dropped.
+                                        lock (SendQueue)
+                                        if ((CurrentDateTime - SendDateTime).TotalSeconds < 4 || SendQueue.Any(s => s.Item1 == receive))
                                         {
                                             //放回等待接收中
-                                            ReceiveQueue.AddFirst(receive);
+                                            lock (ReceiveQueue) ReceiveQueue.AddFirst(receive);
                                         }
                                     }
                                 }
@@ -476,7 +480,7 @@ namespace Garretor.DataLinkBus.DataFlow
                                     {
                                         //還在等待回覆的，重新放回佇列中等待回覆
                                         var TempBuff = item.Value;
-                                        SendQueue.AddFirst((item.Key, TempBuff));
+                                        lock (SendQueue) SendQueue.AddFirst((item.Key, TempBuff));
                                     }
                                     else
                                     {

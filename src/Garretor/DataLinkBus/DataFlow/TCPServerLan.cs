@@ -50,7 +50,7 @@ namespace Garretor.DataLinkBus.DataFlow
         /// <summary>
         /// 表示目前處理多線程背景工作模式
         /// </summary>
-        private static bool WorkBackground = false;
+        private bool WorkBackground = false;
 
         #endregion 背景多線程
 
@@ -141,7 +141,7 @@ namespace Garretor.DataLinkBus.DataFlow
             //單鏈模式，port 固定等於 配置的 DataFlowHexPort，多鏈模式，port=配置的 DataFlowHexPort+(序號-1)*2 ，遞增一組為 1上1下
             var port = config.MultiChainPort + ((CurrentSequence - 1) * 2) + 1; //TCP port
             var local = new IPEndPoint(ip, port);
-            // Waits only for the setup; binding finishes later in the continuation.
+            // Waits for the bind, so a failed bind throws out of the constructor.
             RunServerAsync(local).Wait();
         }
 
@@ -191,15 +191,13 @@ namespace Garretor.DataLinkBus.DataFlow
                         pipeline.AddLast("message", Handler);
                     }));
 
-                // A failed bind makes task.Result throw inside the continuation, where the catches
-                // below cannot see it. The groups are only added after a successful bind, so
-                // Shutdown stops nothing if the bind failed.
-                serverBootstrap.BindAsync(bindEndPoint).ContinueWith((Task<IChannel> task) =>
+                // The groups are added before the bind, so Shutdown stops them even if it fails;
+                // a failed bind makes task.Result throw, and the await hands it to the catch below.
+                eventLoopGroups.Add(bossGroup);
+                eventLoopGroups.Add(workerGroup);
+                await serverBootstrap.BindAsync(bindEndPoint).ContinueWith((Task<IChannel> task) =>
                 {
                     boundChannel = task.Result;
-
-                    eventLoopGroups.Add(bossGroup);
-                    eventLoopGroups.Add(workerGroup);
                 });
                 await Task.CompletedTask;
             }
@@ -211,6 +209,8 @@ namespace Garretor.DataLinkBus.DataFlow
             catch (Exception e)
             {
                 System.Diagnostics.Debug.WriteLine(e.Message);
+                Shutdown();
+                throw;
             }
             finally
             {
@@ -281,7 +281,7 @@ namespace Garretor.DataLinkBus.DataFlow
                     SerialNumber = int.Parse($"-{SerialNumberPrefix}{SerialNumberTimestamp}");
                     // Queued once even when sent to several connections, so the first matching
                     // acknowledgement completes it.
-                    SendQueue.AddLast((SerialNumber, buff));
+                    lock (SendQueue) SendQueue.AddLast((SerialNumber, buff));
                     ChannelContexts.ForEach(ChannelContext =>
                     {
                         // Each connection gets its own buffer, because a written buffer is
@@ -310,7 +310,9 @@ namespace Garretor.DataLinkBus.DataFlow
         /// </summary>
         private void SerialNumberCheck()
         {
-            // The flag is static, so it is shared with every server instance in the process.
+            // The flag is checked and set under the queue lock, so each server runs one check at a
+            // time.
+            lock (SendQueue)
             if (WorkBackground == false)
             {
                 if (SendQueue.Count > 0)
@@ -324,6 +326,7 @@ namespace Garretor.DataLinkBus.DataFlow
 
                         try
                         {
+                            lock (SendQueue)
                             while (SendQueue.Count > 0 && SendQueueMin.Count < 10)
                             {
                                 var FirstNode = SendQueue.First;
@@ -333,6 +336,7 @@ namespace Garretor.DataLinkBus.DataFlow
 
                             if (ReceiveQueue.Count > 0)
                             {
+                                lock (ReceiveQueue)
                                 while (ReceiveQueue.Count > 0 && ReceiveQueueMin.Count < 10)
                                 {
                                     var RFirstNode = ReceiveQueue.First;
@@ -364,10 +368,13 @@ namespace Garretor.DataLinkBus.DataFlow
                                         {
                                             CurrentDateTime = CurrentDateTime.AddDays(1);
                                         }
-                                        if ((CurrentDateTime - SendDateTime).TotalSeconds < 4)
+                                        // An acknowledgement whose item still waits outside this
+                                        // batch is kept too.
+                                        lock (SendQueue)
+                                        if ((CurrentDateTime - SendDateTime).TotalSeconds < 4 || SendQueue.Any(s => s.Item1 == receive))
                                         {
                                             //放回等待接收中
-                                            ReceiveQueue.AddFirst(receive);
+                                            lock (ReceiveQueue) ReceiveQueue.AddFirst(receive);
                                         }
                                     }
                                 }
@@ -391,7 +398,7 @@ namespace Garretor.DataLinkBus.DataFlow
                                     {
                                         //還在等待回覆的，重新放回佇列中等待回覆
                                         var TempBuff = item.Value;
-                                        SendQueue.AddFirst((item.Key, TempBuff));
+                                        lock (SendQueue) SendQueue.AddFirst((item.Key, TempBuff));
                                     }
                                     else
                                     {

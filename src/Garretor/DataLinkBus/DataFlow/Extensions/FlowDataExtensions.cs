@@ -17,9 +17,9 @@ namespace Garretor.DataLinkBus.DataFlow.Extensions
         {
             try
             {
-                // A failed cast lands in the catch and returns null, so callers get null rather
-                // than an exception when the type is wrong.
-                var entity = (TEntity)flowData.Value;
+                // A Value that is not yet TEntity is converted from its JSON; a failed conversion
+                // lands in the catch and returns null rather than an exception.
+                var entity = flowData.Value as TEntity ?? flowData.Value.TypeCast<TEntity>();
                 return entity;
             }
             catch
