@@ -34,20 +34,14 @@ namespace System.Net
                     catch (Exception) { }
                 },
                     socket);
-                // WaitOne returns false after timeoutMec milliseconds (default 4000), so an
+                // WaitOne returns false after timeoutMec (default 4000), so an
                 // unreachable host counts as unavailable rather than blocking.
                 if (timeoutObject.WaitOne(timeoutMec))
                 {
-                    timeoutObject.Reset();
-                    timeoutObject.Dispose();
-                    timeoutObject = null;
                     return socket.Connected;
                 }
                 else
                 {
-                    timeoutObject.Reset();
-                    timeoutObject.Dispose();
-                    timeoutObject = null;
                     return false;
                 }
             }
@@ -55,9 +49,8 @@ namespace System.Net
             {
                 // Disposing the socket ends any connect attempt still pending after a timeout; the
                 // probe socket is never reused.
-                socket?.Dispose();
-                socket = null;
-                timeoutObject?.Dispose();
+                socket.Dispose();
+                timeoutObject.Dispose();
             }
         }
 

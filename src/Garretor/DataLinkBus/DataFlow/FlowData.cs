@@ -59,7 +59,7 @@ namespace Garretor.DataLinkBus.DataFlow
         }
         public override string ToString()
         {
-            return ((dynamic)Value).ToString();
+            return Value.ToString();
         }
         private void AddInJObject(JObject jObject, string key, object value)
         {

@@ -130,10 +130,10 @@ namespace Garretor.DataLinkBus.DataFlow
                     IByteBuffer buf = Unpooled.Buffer(4);
                     // Echoing the first 4 bytes back acknowledges the frame by its serial number;
                     // the rest is the payload given to the host.
-                    buf.WriteBytes(result.Skip(0).Take(4).ToArray());
+                    buf.WriteBytes(result.Take(4).ToArray());
                     context.WriteAndFlushAsync(buf);
 
-                    OnReceive?.Invoke(context, result.Skip(4).Take(result.Length - 4).ToArray());
+                    OnReceive?.Invoke(context, result.Skip(4).ToArray());
                 }
             }
             // The frame is not passed on, so it is released here.
@@ -263,38 +263,35 @@ namespace Garretor.DataLinkBus.DataFlow
         {
             if (message is IByteBuffer buffer)
             {
-                if (buffer is IByteBuffer byteBuffer)
+                byte[] result = new byte[buffer.ReadableBytes];
+                buffer.GetBytes(buffer.ReaderIndex, result);
+
+                if (buffer.ReadableBytes == 2)
                 {
-                    byte[] result = new byte[buffer.ReadableBytes];
-                    buffer.GetBytes(buffer.ReaderIndex, result);
-
-                    if (buffer.ReadableBytes == 2)
+                    if (result.SequenceEqual(new byte[] { 0x48, 0x42 }))
                     {
-                        if (result.SequenceEqual(new byte[] { 0x48, 0x42 }))
-                        {
-                            // The server answers each heartbeat with "HB", and the client uses
-                            // that reply to reset its own count.
-                            WaitHeartBeatCount--;
-                            IByteBuffer buf = Unpooled.Buffer(2);
-                            buf.WriteBytes(Encoding.UTF8.GetBytes("HB"));
-                            context.WriteAndFlushAsync(buf);
-                        }
-                    }
-                    else if (buffer.ReadableBytes == 4)
-                    {
-                        int checkbackSerialNumber = BitConverter.ToInt32(result, 0);
-                        lock (this.TCPServerLan.ReceiveQueue) this.TCPServerLan.ReceiveQueue.AddLast(checkbackSerialNumber);
-                        OnSerialNumberCheckback?.Invoke(context, checkbackSerialNumber);
-                    }
-                    else
-                    {
-
-                        IByteBuffer buf = Unpooled.Buffer(4);
-                        buf.WriteBytes(result.Skip(0).Take(4).ToArray());
+                        // The server answers each heartbeat with "HB", and the client uses
+                        // that reply to reset its own count.
+                        WaitHeartBeatCount--;
+                        IByteBuffer buf = Unpooled.Buffer(2);
+                        buf.WriteBytes(Encoding.UTF8.GetBytes("HB"));
                         context.WriteAndFlushAsync(buf);
-
-                        OnReceive?.Invoke(context, result.Skip(4).Take(result.Length - 4).ToArray());
                     }
+                }
+                else if (buffer.ReadableBytes == 4)
+                {
+                    int checkbackSerialNumber = BitConverter.ToInt32(result, 0);
+                    lock (this.TCPServerLan.ReceiveQueue) this.TCPServerLan.ReceiveQueue.AddLast(checkbackSerialNumber);
+                    OnSerialNumberCheckback?.Invoke(context, checkbackSerialNumber);
+                }
+                else
+                {
+
+                    IByteBuffer buf = Unpooled.Buffer(4);
+                    buf.WriteBytes(result.Take(4).ToArray());
+                    context.WriteAndFlushAsync(buf);
+
+                    OnReceive?.Invoke(context, result.Skip(4).ToArray());
                 }
             }
             ReferenceCountUtil.Release(message);

@@ -101,10 +101,9 @@ namespace Garretor.DataLinkBus.DataFlow
         private void UpStreamLan_OnSendCompleted(object sender, (byte[], DataSendResultType) e)
         {
             FlowData data = new FlowData();
-            string dataStr = Encoding.UTF8.GetString(e.Item1);
             // Payloads must be UTF-8 JSON objects; JObject.Parse throws on anything else, and the
             // exception reaches the link handler before the host event fires.
-            data.Value = JObject.Parse($"{dataStr}");
+            data.Value = JObject.Parse(Encoding.UTF8.GetString(e.Item1));
             // Handlers receive the parsed FlowData as sender and the raw bytes with the result in
             // the event args.
             try { OnCallBackCompleted?.Invoke(data, e); } catch (Exception ex) { throw ex; }
@@ -112,8 +111,7 @@ namespace Garretor.DataLinkBus.DataFlow
         private void UpStreamLan_OnReceive(object sender, byte[] e)
         {
             FlowData data = new FlowData();
-            string dataStr = Encoding.UTF8.GetString(e);
-            data.Value = JObject.Parse($"{dataStr}");
+            data.Value = JObject.Parse(Encoding.UTF8.GetString(e));
             // Data arriving from upstream is tagged as flowing upstream-to-downstream so the host
             // knows which way to relay it.
             try { Subscribe?.Invoke(data, (FlowDirectionType.UpStream, e)); } catch (Exception ex) { throw ex; }
@@ -127,15 +125,13 @@ namespace Garretor.DataLinkBus.DataFlow
         private void DownStreamLan_OnSendCompleted(object sender, (byte[], DataSendResultType) e)
         {
             FlowData data = new FlowData();
-            string dataStr = Encoding.UTF8.GetString(e.Item1);
-            data.Value = JObject.Parse($"{dataStr}");
+            data.Value = JObject.Parse(Encoding.UTF8.GetString(e.Item1));
             try { OnSendCompleted?.Invoke(data, e); } catch (Exception ex) { throw ex; }
         }
         private void DownStreamLan_OnReceive(object sender, byte[] e)
         {
             FlowData data = new FlowData();
-            string dataStr = Encoding.UTF8.GetString(e);
-            data.Value = JObject.Parse($"{dataStr}");
+            data.Value = JObject.Parse(Encoding.UTF8.GetString(e));
             try { Subscribe?.Invoke(data, (FlowDirectionType.DownStream, e)); } catch (Exception ex) { throw ex; }
         }
         private void DownStreamLan_OnDisConnected(object sender, bool e)
@@ -155,13 +151,11 @@ namespace Garretor.DataLinkBus.DataFlow
             // other object is serialized whole.
             if (entity is FlowData flow)
             {
-                string flowStr = JsonConvert.SerializeObject(flow.Value);
-                data = Encoding.UTF8.GetBytes($"{flowStr}");
+                data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(flow.Value));
             }
             else
             {
-                string entityJson = JsonConvert.SerializeObject(entity);
-                data = Encoding.UTF8.GetBytes($"{entityJson}");
+                data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(entity));
             }
             if (UpStreamLan != null)
             {
@@ -185,13 +179,11 @@ namespace Garretor.DataLinkBus.DataFlow
             byte[] data;
             if (entity is FlowData flow)
             {
-                string flowStr = JsonConvert.SerializeObject(flow.Value);
-                data = Encoding.UTF8.GetBytes($"{flowStr}");
+                data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(flow.Value));
             }
             else
             {
-                string entityJson = JsonConvert.SerializeObject(entity);
-                data = Encoding.UTF8.GetBytes($"{entityJson}");
+                data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(entity));
             }
             if (DownStreamLan != null)
             {

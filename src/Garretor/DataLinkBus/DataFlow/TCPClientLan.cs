@@ -227,7 +227,7 @@ namespace Garretor.DataLinkBus.DataFlow
                 // setup.
                 await Task.CompletedTask;
             }
-            catch (DotNetty.Transport.Channels.ConnectException CE)
+            catch (DotNetty.Transport.Channels.ConnectException)
             {
                 //連線不成功時，進行監控重連
                 Reconnect(connectEndPoint);
@@ -235,9 +235,6 @@ namespace Garretor.DataLinkBus.DataFlow
             catch (Exception e)
             {
                 System.Diagnostics.Debug.WriteLine(e.Message);
-            }
-            finally
-            {
             }
         }
 
@@ -274,12 +271,10 @@ namespace Garretor.DataLinkBus.DataFlow
                     try
                     {
                         //並非連線成功，只是確認有反應
-                        bool connectResult = connectEndPoint.CheckConnect(4000);
-                        if (connectResult == true)
+                        if (connectEndPoint.CheckConnect(4000))
                         {
                             //延遲結束必須等待本行完畢
-                            var t = await ClientBootstrap.ConnectAsync(connectEndPoint);
-                            boundChannel = t;
+                            boundChannel = await ClientBootstrap.ConnectAsync(connectEndPoint);
                             ConnectStatus = true;
                             OnDisConnected?.Invoke(boundChannel, false);
                             // The finally clause still delays 2 seconds after this break before
@@ -287,7 +282,7 @@ namespace Garretor.DataLinkBus.DataFlow
                             break;
                         }
                     }
-                    catch (DotNetty.Transport.Channels.ConnectException CE)
+                    catch (DotNetty.Transport.Channels.ConnectException)
                     {
                         continue;
                     }
@@ -323,7 +318,7 @@ namespace Garretor.DataLinkBus.DataFlow
                     OnSendCompleted?.Invoke(ChannelContext, (buff, DataSendResultType.OverSize_Max_262144_Bytes));
                     // A negative return marks rejection; its size tells the caller the limit,
                     // -262144.
-                    return MaxWriteAreaSize * (-1);
+                    return -MaxWriteAreaSize;
                 }
                 else
                 {
@@ -479,13 +474,11 @@ namespace Garretor.DataLinkBus.DataFlow
                                     if ((CurrentDateTime - SendDateTime).TotalSeconds < 4)
                                     {
                                         //還在等待回覆的，重新放回佇列中等待回覆
-                                        var TempBuff = item.Value;
-                                        lock (SendQueue) SendQueue.AddFirst((item.Key, TempBuff));
+                                        lock (SendQueue) SendQueue.AddFirst((item.Key, item.Value));
                                     }
                                     else
                                     {
-                                        var TempBuff = item.Value;
-                                        OnSendCompleted?.Invoke(ChannelContext, (TempBuff, DataSendResultType.TimeOut));
+                                        OnSendCompleted?.Invoke(ChannelContext, (item.Value, DataSendResultType.TimeOut));
                                     }
                                 }
                             }

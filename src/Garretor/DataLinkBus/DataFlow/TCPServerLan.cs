@@ -45,7 +45,7 @@ namespace Garretor.DataLinkBus.DataFlow
         /// </summary>
         private IChannel? boundChannel;
 
-         #region 背景多線程
+        #region 背景多線程
 
         /// <summary>
         /// 表示目前處理多線程背景工作模式
@@ -192,28 +192,20 @@ namespace Garretor.DataLinkBus.DataFlow
                     }));
 
                 // The groups are added before the bind, so Shutdown stops them even if it fails;
-                // a failed bind makes task.Result throw, and the await hands it to the catch below.
+                // a failed bind throws out of the await into the catch below.
                 eventLoopGroups.Add(bossGroup);
                 eventLoopGroups.Add(workerGroup);
-                await serverBootstrap.BindAsync(bindEndPoint).ContinueWith((Task<IChannel> task) =>
-                {
-                    boundChannel = task.Result;
-                });
-                await Task.CompletedTask;
+                boundChannel = await serverBootstrap.BindAsync(bindEndPoint);
             }
-            catch (DotNetty.Transport.Channels.ConnectException CE)
+            catch (DotNetty.Transport.Channels.ConnectException)
             {
                 //此處單鏈連線不成功
-                await Task.CompletedTask;
             }
             catch (Exception e)
             {
                 System.Diagnostics.Debug.WriteLine(e.Message);
                 Shutdown();
                 throw;
-            }
-            finally
-            {
             }
         }
 
@@ -237,8 +229,6 @@ namespace Garretor.DataLinkBus.DataFlow
                     waitShutdown.Add(group.ShutdownGracefullyAsync(TimeSpan.FromMilliseconds(100), TimeSpan.FromSeconds(1)));
                 });
                 await Task.WhenAll(waitShutdown);
-                waitShutdown.Clear();
-                waitShutdown = null;
             }
         }
 
@@ -255,8 +245,8 @@ namespace Garretor.DataLinkBus.DataFlow
             {
                 if (buff.Length > MaxWriteAreaSize)
                 {
-                    OnSendCompleted?.Invoke(ChannelContexts, ((buff, DataSendResultType.OverSize_Max_262144_Bytes)));
-                    return MaxWriteAreaSize * (-1);
+                    OnSendCompleted?.Invoke(ChannelContexts, (buff, DataSendResultType.OverSize_Max_262144_Bytes));
+                    return -MaxWriteAreaSize;
                 }
                 else
                 {
@@ -397,13 +387,11 @@ namespace Garretor.DataLinkBus.DataFlow
                                     if ((CurrentDateTime - SendDateTime).TotalSeconds < 4)
                                     {
                                         //還在等待回覆的，重新放回佇列中等待回覆
-                                        var TempBuff = item.Value;
-                                        lock (SendQueue) SendQueue.AddFirst((item.Key, TempBuff));
+                                        lock (SendQueue) SendQueue.AddFirst((item.Key, item.Value));
                                     }
                                     else
                                     {
-                                        var TempBuff = item.Value;
-                                        OnSendCompleted?.Invoke(ChannelContexts, (TempBuff, DataSendResultType.TimeOut));
+                                        OnSendCompleted?.Invoke(ChannelContexts, (item.Value, DataSendResultType.TimeOut));
                                     }
                                 }
                             }

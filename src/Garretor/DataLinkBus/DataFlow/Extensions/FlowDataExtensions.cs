@@ -19,8 +19,7 @@ namespace Garretor.DataLinkBus.DataFlow.Extensions
             {
                 // A Value that is not yet TEntity is converted from its JSON; a failed conversion
                 // lands in the catch and returns null rather than an exception.
-                var entity = flowData.Value as TEntity ?? flowData.Value.TypeCast<TEntity>();
-                return entity;
+                return flowData.Value as TEntity ?? flowData.Value.TypeCast<TEntity>();
             }
             catch
             {
@@ -37,9 +36,9 @@ namespace Garretor.DataLinkBus.DataFlow.Extensions
         {
             // Only JToken values are converted; any other object, even one already of type TValue,
             // returns the default value.
-            if (value is JToken) //Newtonsoft Convert to T
+            if (value is JToken token) //Newtonsoft Convert to T
             {
-                return ((JToken)value).ToObject<TValue>();
+                return token.ToObject<TValue>();
             }
             else
             {
