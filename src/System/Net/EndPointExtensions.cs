@@ -16,8 +16,8 @@ namespace System.Net
         /// <summary>
         /// 测试Tcp地址是否可用
         /// </summary>
-        /// <param name="timeoutMec"></param>
-        public static bool CheckConnect(this EndPoint endPoint, int timeoutMec = 4000)
+        /// <param name="timeoutMilliseconds"></param>
+        public static bool CheckConnect(this EndPoint endPoint, int timeoutMilliseconds = 4000)
         {
             ManualResetEvent timeoutObject = new ManualResetEvent(false);
             Socket socket = new Socket(endPoint.AddressFamily, Sockets.SocketType.Stream, Sockets.ProtocolType.Tcp);
@@ -34,9 +34,9 @@ namespace System.Net
                     catch (Exception) { }
                 },
                     socket);
-                // WaitOne returns false after timeoutMec (default 4000), so an
+                // WaitOne returns false after timeoutMilliseconds (default 4000), so an
                 // unreachable host counts as unavailable rather than blocking.
-                if (timeoutObject.WaitOne(timeoutMec))
+                if (timeoutObject.WaitOne(timeoutMilliseconds))
                 {
                     return socket.Connected;
                 }

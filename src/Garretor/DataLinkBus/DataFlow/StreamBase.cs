@@ -234,7 +234,7 @@ namespace Garretor.DataLinkBus.DataFlow
             }
         }
         /// <summary>
-        /// 集团数量
+        /// 集团节点
         /// </summary>
         private System.Collections.Generic.Dictionary<string, IDataFlow> DataFlows = new System.Collections.Generic.Dictionary<string, IDataFlow>();
         /// <summary>
@@ -243,8 +243,8 @@ namespace Garretor.DataLinkBus.DataFlow
         /// <param name="config">数据流通巴士配置文件</param>
         /// <param name="NodeName">节点名</param>
         /// <param name="Sequence">顺序（从1开始，上游网关连接本节点需要用到）</param>
-        /// <param name="FrontIP">本节点——称为下游IP</param>
-        /// <param name="CurrentIP">上游网关——称为下游IP</param>
+        /// <param name="FrontIP">上游网关——称为下游IP</param>
+        /// <param name="CurrentIP">本节点——称为下游IP</param>
         /// <param name="NextIP">下游网关——称为上游IP</param>
         /// <param name="logger">数据流通巴士日志记录器</param>
         public void AddFlowNode(IDataFlowConfig config, string NodeName, int Sequence, string FrontIP, string CurrentIP, string NextIP, ILogger logger)

@@ -1,4 +1,4 @@
-#region Using Director
+#region Using Directive
 
 using System;
 using System.Threading.Tasks;
@@ -460,9 +460,9 @@ namespace Garretor.DataLinkBus.DataFlow
                             {
                                 foreach (var item in SendQueueMin)
                                 {
-                                    string SubHHmmss = item.Key.ToString();
-                                    string SubHHmmss2 = SubHHmmss.Substring(SubHHmmss.Length - 6, 6);
-                                    DateTime SendDateTime = DateTime.ParseExact(SubHHmmss2, "HHmmss", null);
+                                    string SerialNumberText = item.Key.ToString();
+                                    string SubHHmmss = SerialNumberText.Substring(SerialNumberText.Length - 6, 6);
+                                    DateTime SendDateTime = DateTime.ParseExact(SubHHmmss, "HHmmss", null);
                                     DateTime CurrentDateTime = DateTime.ParseExact(DateTime.Now.ToString("HHmmss"), "HHmmss", null);
                                     if (CurrentDateTime.Hour <= 0 && SendDateTime.Hour > 0)
                                     {
